@@ -6,7 +6,7 @@ namespace Common.Utilities {
         // The station database through ADODB.
         public static string connectionStringAgas = Environment.GetEnvironmentVariable("AGAS_DB") ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=agas;Search Path=dbo";
         // The same database through SqlClient, which speaks only to SQL Server.
-        public static string connectionStringAgasCmd = Environment.GetEnvironmentVariable("AGAS_DB_CMD") ?? "Server=127.0.0.1;Database=agas;Integrated Security=true";
+        public static string connectionStringAgasCmd = Environment.GetEnvironmentVariable("AGAS_DB_CMD") ?? "Server=127.0.0.1;Database=agas";
 
         public static void OpenDBAgas(ref Connection cn) {
             cn = new Connection();

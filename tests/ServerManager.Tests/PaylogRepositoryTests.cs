@@ -137,7 +137,8 @@ namespace ServerManager.Tests {
 
             Assert.Equal(new[] { "NULL" }, Db.PayLog("SendNotifyStatus", txnId));
             string failure = "FAILURE\tUpdate Paylog set SendNotifyStatus = N'1' where Txnid = N'" + txnId + "'";
-            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(SocketManager.threadWriteToFile.logFolder).Any(file => File.ReadAllText(file).Contains(failure)), 5000));
+            string logFolder = SocketManager.threadWriteToFile.logFolder;
+            Assert.True(SpinWait.SpinUntil(() => Directory.Exists(logFolder) && Directory.GetFiles(logFolder).Any(file => File.ReadAllText(file).Contains(failure)), 5000));
         }
     }
 }
