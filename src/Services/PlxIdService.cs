@@ -160,7 +160,7 @@ namespace ServerManager.Services {
                     lstVoucherPoint = lstPrEgasPOINT; // tokenList
                     lstVoucherPoint.ForEach(x => {
                         x.tranType = "8";
-                        x.PayMethod = long.Parse("8");
+                        x.PayMethod = 8;
                     });
                     // T = 8
                     PaylogRepository.UpdateSendPlxStateAndPointType(state: "1", msg: "", trPointType: "416", txnId: txnId, paymentType: "8");
@@ -246,7 +246,7 @@ namespace ServerManager.Services {
                 voucherToken.dispamt = voucherPoint;
                 voucherToken.soluong = voucherQty;
                 voucherToken.tranType = "8";
-                voucherToken.PayMethod = long.Parse("8");
+                voucherToken.PayMethod = 8;
                 lstVoucherPoint = new List<PrEgas> { voucherToken };
 
                 PrEgas rewardToken = JsonConvert.DeserializeObject<PrEgas>(JsonConvert.SerializeObject(firstToken));
