@@ -87,19 +87,19 @@ namespace ServerManager.Services {
         /// </summary>
         public static bool AuthPlxService(out string token) {
             token = "";
-            string urlEGAS = "";
+            string urlPLX = "";
             string sResult = "";
             string sError = "";
             int timeout = SocketManager.ktmConfig.KTM_PLX_TIMEOUT != 0 ? SocketManager.ktmConfig.KTM_PLX_TIMEOUT : 4000;
 
-            urlEGAS = SocketManager.ktmConfig.KTM_PLX_URL_GET_TOKEN;
+            urlPLX = SocketManager.ktmConfig.KTM_PLX_URL_GET_TOKEN;
 
             // The account object is sent and logged as JSON, so whatever it holds ends up in the
             // event log.
-            if (!String.IsNullOrEmpty(urlEGAS) && SocketManager.ktmConfig.KTM_PLX_ACCOUNT != null) {
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call PlxService Authen " + urlEGAS, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT)));
-                sResult = AjaxCall.webRequest(urlEGAS, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT), "", AjaxCall.METHOD_POST, AjaxCall.Content_TYPE_APPLICTION_JSON, timeout, ref sError);
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response PlxService Authen: " + urlEGAS, sResult));
+            if (!String.IsNullOrEmpty(urlPLX) && SocketManager.ktmConfig.KTM_PLX_ACCOUNT != null) {
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call PlxService Authen " + urlPLX, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT)));
+                sResult = AjaxCall.webRequest(urlPLX, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT), "", AjaxCall.METHOD_POST, AjaxCall.Content_TYPE_APPLICTION_JSON, timeout, ref sError);
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response PlxService Authen: " + urlPLX, sResult));
 
                 if (sError == "") {
                     try {
@@ -111,7 +111,7 @@ namespace ServerManager.Services {
                         return true;
                     } catch {}
                 } else {
-                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Response EgasService Authen szErrMsg: " + urlEGAS, "API response error: " + sError));
+                    SocketManager.threadWriteToFile.Enqueue(new ErrorLog("Response EgasService Authen szErrMsg: " + urlPLX, "API response error: " + sError));
                     sError = "";
                 }
             }
