@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text;
@@ -159,7 +160,7 @@ namespace ServerManager.Repositories {
                 );
 
                 // 2. Cập nhật giao dịch loại 9 thành VOUCHER_POINT (T=8)
-                sqlStr.Append(string.Format(
+                sqlStr.Append(string.Format(CultureInfo.InvariantCulture,
                     "UPDATE Paylog " +
                     "SET SendPlxStatus = {0}, SendPlxMsg = {1}, T = '{2}', TrType = '416', " +
                     "payQty = {3}, PayAmt = {4}, CalAmt = {5}, PayState = '00' " +
@@ -174,7 +175,7 @@ namespace ServerManager.Repositories {
                 ));
 
                 // 3. Lấy bản sao bản ghi T=8 mới cập nhật và tạo bản ghi mới TrType=701
-                sqlStr.Append(string.Format(
+                sqlStr.Append(string.Format(CultureInfo.InvariantCulture,
                 "Insert into PayLog (POSId, WSId, productid, pumpid, TxnId, CalAmt, PayAmt, PayQty, PayPrice, PumpTranType, TrType, SysU, CustCode, ResultType, SysD, \r\n" +
                     "                                T, licenseid, CardNumber, PayRequestId, Terminalid, MerchantId, OrderCode, OrderId, TaxNumber, PLXIDType, var5, CreditCust, PayInfo, SendPlxStatus, SendPlxMsg, PayState)\r\n" +
                     "                    SELECT Top 1  \r\n" +

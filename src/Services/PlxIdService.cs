@@ -94,12 +94,11 @@ namespace ServerManager.Services {
 
             urlPLX = SocketManager.ktmConfig.KTM_PLX_URL_GET_TOKEN;
 
-            // The account object is sent and logged as JSON, so whatever it holds ends up in the
-            // event log.
+            // The account object is sent as JSON. Neither it nor the token in the reply is logged.
             if (!String.IsNullOrEmpty(urlPLX) && SocketManager.ktmConfig.KTM_PLX_ACCOUNT != null) {
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call PlxService Authen " + urlPLX, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT)));
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Call PlxService Authen " + urlPLX, ""));
                 sResult = AjaxCall.webRequest(urlPLX, JsonConvert.SerializeObject(SocketManager.ktmConfig.KTM_PLX_ACCOUNT), "", AjaxCall.METHOD_POST, AjaxCall.Content_TYPE_APPLICTION_JSON, timeout, ref sError);
-                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response PlxService Authen: " + urlPLX, sResult));
+                SocketManager.threadWriteToFile.Enqueue(new EventLog("Response PlxService Authen: " + urlPLX, ""));
 
                 if (sError == "") {
                     try {

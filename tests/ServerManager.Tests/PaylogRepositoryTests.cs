@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -72,7 +73,14 @@ namespace ServerManager.Tests {
             Db.AddPayLog(txnId, 1);
             Db.AddPayLog(txnId, 9, custCode: "PLX001");
 
-            PaylogRepository.UpdateSendPlxStateAndClonePointType("1", "", 10000m, 0.435m, 5000m, 0.217m, txnId);
+            // Under a culture with a decimal comma the SQL must still read 0.435 and 0.217.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try {
+                PaylogRepository.UpdateSendPlxStateAndClonePointType("1", "", 10000m, 0.435m, 5000m, 0.217m, txnId);
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(new[] { "1|100|X|15000|15000|0.652|1|NULL", "8|416|00|10000|10000|0.435|1|PLX001", "8|701|00|5000|5000|0.217|1|PLX001" },
                 Db.PayLog("T, TrType, PayState, CalAmt, PayAmt, PayQty, SendPlxStatus, CustCode", txnId));

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using PlxServer;
 using ServerManager.Common;
@@ -38,10 +41,18 @@ namespace ServerManager.Tests {
             using (StartProvider()) {
                 Assert.True(PlxIdService.AuthPlxService(out string token));
                 Assert.NotEmpty(token);
+                string issued = token;
 
-                SocketManager.ktmConfig.KTM_PLX_ACCOUNT = new { Username = "station", Password = "wrong" };
+                string wrong = Db.NewTxnId();
+                SocketManager.ktmConfig.KTM_PLX_ACCOUNT = new { Username = "station", Password = wrong };
                 Assert.False(PlxIdService.AuthPlxService(out token));
                 Assert.Equal("", token);
+
+                // The refusal is logged last; neither the account nor the token is in the log.
+                string refused = "Response EgasService Authen szErrMsg: " + SocketManager.ktmConfig.KTM_PLX_URL_GET_TOKEN;
+                string logFolder = SocketManager.threadWriteToFile.logFolder;
+                Assert.True(SpinWait.SpinUntil(() => Directory.Exists(logFolder) && Directory.GetFiles(logFolder).Any(file => File.ReadAllText(file).Contains(refused)), 5000));
+                Assert.DoesNotContain(Directory.GetFiles(logFolder), file => File.ReadAllText(file).Contains(issued) || File.ReadAllText(file).Contains(wrong));
             }
         }
 
